@@ -1,0 +1,5 @@
+namespace EvdeVia.ViewModel.Base;
+
+public class BaseViewModel
+{
+}

@@ -1,0 +1,54 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using EvdeVia.Model;
+using EvdeVia.ViewModel;
+
+namespace EvdeVia.View.Controls
+{
+    public partial class EasyLoginUserControl : UserControl
+    {
+        public EasyLoginUserControl()
+        {
+            InitializeComponent();
+        }
+
+        private void EasyLoginUserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is EasyLoginViewModel viewModel)
+            {
+                viewModel.RefreshServerOptions();
+                viewModel.AccountsListView?.Refresh();
+            }
+        }
+
+        private void ListBox_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is ListBox listBox)
+            {
+                DependencyObject source = e.OriginalSource as DependencyObject;
+                ListBoxItem item = ItemsControl.ContainerFromElement(sender as ListBox, source) as ListBoxItem;
+
+                if (item is null)
+                {
+                    listBox.SelectedItem = null;
+                }
+            }
+        }
+
+        private void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is not ListBox listBox || e.OriginalSource is not DependencyObject source) return;
+            ListBoxItem item = ItemsControl.ContainerFromElement(listBox, source) as ListBoxItem;
+            if (item?.DataContext is EasyLoginModel account && DataContext is EasyLoginViewModel viewModel
+                && viewModel.StartAccountCommand.CanExecute(account))
+                viewModel.StartAccountCommand.Execute(account);
+        }
+
+        private void ViewToggleButton_Click(object sender, RoutedEventArgs e)
+        {
+            var settings = (App.GetService(typeof(SettingsViewModel)) as SettingsViewModel)?.AppSettings?.EasyLoginSettings;
+            if (settings != null) settings.CompactView = !settings.CompactView;
+        }
+    }
+}
