@@ -209,7 +209,7 @@ public static class RangeDownloader
                             throw new EndOfStreamException("The server closed the range early.");
                         filled += read;
                     }
-                    RandomAccess.Write(handle, data.AsMemory(0, (int)size), offset);
+                    RandomAccess.Write(handle, data.AsSpan(0, (int)size), offset);
                     return data;
                 }
                 catch

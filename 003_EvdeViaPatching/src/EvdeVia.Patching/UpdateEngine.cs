@@ -3,7 +3,9 @@ namespace EvdeVia.Patching;
 public enum UpdateVerificationMode
 {
     VerifyAll,
-    VerifyAllOnHashMismatch
+    VerifyAllOnHashMismatch,
+    /// <summary>Verify only files whose entry differs from the installed build.</summary>
+    ChangedFiles
 }
 
 public sealed class UpdateScope

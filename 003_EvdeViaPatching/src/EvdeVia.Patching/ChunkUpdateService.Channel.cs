@@ -1,0 +1,132 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace EvdeVia.Patching;
+
+public sealed partial class ChunkUpdateService
+{
+    private const int MaxChannelBytes = 64 * 1024;
+
+    /// <summary>Installs or updates the build that the channel (or a fallback channel) points at.</summary>
+    public async Task<UpdateResult> UpdateAsync(UpdateOptions options, IProgress<UpdateProgress>? progress = null, CancellationToken token = default)
+    {
+        options = Normalize(options);
+        ManifestSource.ValidateChannelUri(options.ChannelUri);
+        var channels = options.FallbackChannelUris.Prepend(options.ChannelUri!).ToList();
+        httpClient ??= new HttpClient();
+        progress?.Report(new UpdateProgress("checking", 0, 0, 0, 0, "Checking published game version…"));
+
+        BuildManifest? target = null;
+        Exception? failure = null;
+        foreach (var channel in channels)
+        {
+            try
+            {
+                target = await ReadChannelAsync(options, channel, token);
+                break;
+            }
+            catch (Exception error) when (!token.IsCancellationRequested && error is HttpRequestException or IOException or OperationCanceledException)
+            {
+                failure = error;
+            }
+        }
+        if (target is null)
+            throw new IOException("No update channel answered.", failure);
+
+        var source = new FailoverChunkSource(channels.Select(CreateChunkSource).ToList());
+        using var installLock = AcquireInstallLock(options);
+        using var updateLock = AcquireLock(options);
+        var transaction = new InstallTransaction(options, null, InstalledBuildStore.GetManifestHash(target));
+        await transaction.RecoverAsync(token);
+
+        var previous = await InstalledBuildStore.LoadAsync(options.StateDirectory, options.GameId, token);
+        var plan = UpdatePlan.Create(target, previous, options.VerificationMode, null);
+        return await ExecuteAsync(options, target, previous, plan, source, transaction, progress, token);
+    }
+
+    /// <summary>Reads the channel pointer and the manifest it names, checking the manifest's hash.</summary>
+    private async Task<BuildManifest> ReadChannelAsync(UpdateOptions options, Uri channel, CancellationToken token)
+    {
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+        timeout.CancelAfter(options.RequestTimeout);
+        var pointerBytes = await GetBoundedAsync(channel, MaxChannelBytes, timeout.Token);
+        ChannelPointer pointer;
+        try
+        {
+            pointer = JsonSerializer.Deserialize<ChannelPointer>(pointerBytes, ManifestCodec.JsonOptions)
+                      ?? throw new InvalidDataException("The update channel is empty.");
+        }
+        catch (JsonException error) { throw new InvalidDataException("The update channel is not valid JSON.", error); }
+        if (pointer.GameId != options.GameId)
+            throw new InvalidDataException($"The update channel publishes '{pointer.GameId}', not '{options.GameId}'.");
+        ManifestCodec.ValidateIdentifier(pointer.BuildId, "build");
+        ManifestCodec.ValidateHash(pointer.ManifestSha256);
+        PathPolicy.ValidateRelativePath(pointer.ManifestPath);
+
+        var manifestBytes = await GetBoundedAsync(new Uri(channel, pointer.ManifestPath), ManifestCodec.MaxManifestBytes, timeout.Token);
+        if (ManifestCodec.Hash(manifestBytes) != pointer.ManifestSha256)
+            throw new InvalidDataException("The published manifest does not match its channel hash.");
+        var manifest = ManifestSource.ValidateAndAttach(manifestBytes, options.GameId);
+        if (manifest.BuildId != pointer.BuildId)
+            throw new InvalidDataException("The published manifest names another build than its channel.");
+        return manifest;
+    }
+
+    private async Task<byte[]> GetBoundedAsync(Uri uri, int limit, CancellationToken token)
+    {
+        using var response = await httpClient!.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token);
+        if (response.StatusCode != HttpStatusCode.OK)
+            throw new HttpRequestException($"{uri} returned {(int)response.StatusCode}.", null, response.StatusCode);
+        await using var body = await response.Content.ReadAsStreamAsync(token);
+        using var output = new MemoryStream();
+        var buffer = new byte[81920];
+        int read;
+        while ((read = await body.ReadAsync(buffer, token)) > 0)
+        {
+            if (output.Length + read > limit) throw new InvalidDataException($"{uri} exceeds its size limit.");
+            output.Write(buffer, 0, read);
+        }
+        return output.ToArray();
+    }
+
+    /// <summary>Fetches one block into its cache file and verifies its length and hash; a source
+    /// that sends other bytes is retried, then failed over.</summary>
+    private static async Task AcquireChunkAsync(
+        UpdateOptions options, IChunkSource source, ChunkReference chunk, CancellationToken token, Action<long> onBytes)
+    {
+        var path = CachePath(options, chunk.Hash);
+        var part = path + ".part";
+        var failover = source as FailoverChunkSource ?? new FailoverChunkSource([source]);
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+        timeout.CancelAfter(options.RequestTimeout);
+        await failover.GetAsync(chunk.Hash, async (stream, cancellation) =>
+        {
+            long received = 0;
+            using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
+            {
+                await using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, FileOptions.Asynchronous))
+                {
+                    var buffer = new byte[81920];
+                    int read;
+                    while ((read = await stream.ReadAsync(buffer, cancellation)) > 0)
+                    {
+                        await Pause(options, cancellation);
+                        if ((received += read) > chunk.Length) break;
+                        hash.AppendData(buffer, 0, read);
+                        await output.WriteAsync(buffer.AsMemory(0, read), cancellation);
+                        onBytes(read);
+                    }
+                }
+                if (received != chunk.Length || Convert.ToHexStringLower(hash.GetHashAndReset()) != chunk.Hash)
+                {
+                    onBytes(-Math.Min(received, chunk.Length));
+                    File.Delete(part);
+                    throw new InvalidDataException($"Block {chunk.Hash} failed verification.");
+                }
+            }
+            File.Move(part, path, overwrite: true);
+            return true;
+        }, timeout.Token);
+    }
+}
