@@ -30,7 +30,7 @@ public static class GameServerHost
             return Results.Json(account?.Characters ?? []);
         });
         // World and Seasonal access: the stand-in grants nothing.
-        app.Map("/api/launcher/access/{**rest}", () => Results.Json(new { error = "access refused by the stand-in server" }, statusCode: 403));
+        app.Map("/api/launcher/{**rest}", () => Results.Json(new { error = "access refused by the stand-in server" }, statusCode: 403));
 
         app.UseStaticFiles(new StaticFileOptions
         {

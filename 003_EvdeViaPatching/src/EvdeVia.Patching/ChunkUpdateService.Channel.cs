@@ -12,29 +12,34 @@ public sealed partial class ChunkUpdateService
     public async Task<UpdateResult> UpdateAsync(UpdateOptions options, IProgress<UpdateProgress>? progress = null, CancellationToken token = default)
     {
         options = Normalize(options);
-        ManifestSource.ValidateChannelUri(options.ChannelUri);
-        var channels = options.FallbackChannelUris.Prepend(options.ChannelUri!).ToList();
-        httpClient ??= new HttpClient();
         progress?.Report(new UpdateProgress("checking", 0, 0, 0, 0, "Checking published game version…"));
+        return await ApplyTargetAsync(options, await ReadTargetAsync(options, token), progress, token);
+    }
 
-        BuildManifest? target = null;
+    /// <summary>The validated manifest that the first answering channel points at.</summary>
+    internal async Task<BuildManifest> ReadTargetAsync(UpdateOptions options, CancellationToken token)
+    {
+        ManifestSource.ValidateChannelUri(options.ChannelUri);
+        httpClient ??= new HttpClient();
         Exception? failure = null;
-        foreach (var channel in channels)
+        foreach (var channel in Channels(options))
         {
             try
             {
-                target = await ReadChannelAsync(options, channel, token);
-                break;
+                return await ReadChannelAsync(options, channel, token);
             }
             catch (Exception error) when (!token.IsCancellationRequested && error is HttpRequestException or IOException or OperationCanceledException)
             {
                 failure = error;
             }
         }
-        if (target is null)
-            throw new IOException("No update channel answered.", failure);
+        throw new IOException("No update channel answered.", failure);
+    }
 
-        var source = new FailoverChunkSource(channels.Select(CreateChunkSource).ToList());
+    /// <summary>The lock/recover/plan/execute path of <see cref="ApplyAsync"/> for a channel's build.</summary>
+    internal async Task<UpdateResult> ApplyTargetAsync(UpdateOptions options, BuildManifest target, IProgress<UpdateProgress>? progress, CancellationToken token)
+    {
+        var source = new FailoverChunkSource(Channels(options).Select(CreateChunkSource).ToList());
         using var installLock = AcquireInstallLock(options);
         using var updateLock = AcquireLock(options);
         var transaction = new InstallTransaction(options, null, InstalledBuildStore.GetManifestHash(target));
@@ -44,6 +49,8 @@ public sealed partial class ChunkUpdateService
         var plan = UpdatePlan.Create(target, previous, options.VerificationMode, null);
         return await ExecuteAsync(options, target, previous, plan, source, transaction, progress, token);
     }
+
+    private static List<Uri> Channels(UpdateOptions options) => options.FallbackChannelUris.Prepend(options.ChannelUri!).ToList();
 
     /// <summary>Reads the channel pointer and the manifest it names, checking the manifest's hash.</summary>
     private async Task<BuildManifest> ReadChannelAsync(UpdateOptions options, Uri channel, CancellationToken token)
