@@ -1,0 +1,21 @@
+// Updates a game folder from a chunk channel:
+//   dotnet run --project 003_EvdeViaPatching/example -- <channel URL> <game folder> <state folder> [gameId]
+using EvdeVia.Patching;
+
+if (args.Length is < 3 or > 4)
+{
+    Console.Error.WriteLine("usage: <channel URL> <game folder> <state folder> [gameId]");
+    return 2;
+}
+var options = new UpdateOptions
+{
+    GameId = args.Length == 4 ? args[3] : "zallavexworld",
+    ChannelUri = new Uri(args[0]),
+    InstallDirectory = args[1],
+    StateDirectory = args[2],
+    VerificationMode = UpdateVerificationMode.ChangedFiles,
+};
+var progress = new Progress<UpdateProgress>(p => Console.WriteLine($"{p.Phase,-11} {p.BytesCompleted,12:N0}/{p.BytesTotal,-12:N0} {p.Message}"));
+var result = await new ChunkUpdateService(new HttpClient()).UpdateAsync(options, progress);
+Console.WriteLine($"Build {result.BuildId}: downloaded {result.DownloadedBytes:N0} bytes, reused {result.ReusedBytes:N0} bytes.");
+return 0;
