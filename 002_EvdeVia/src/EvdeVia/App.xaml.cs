@@ -1,8 +1,6 @@
-using EvdeVia.Enum;
 using EvdeVia.Helpers;
 using EvdeVia.Services;
 using EvdeVia.Services.Interfaces;
-using EvdeVia.Utilities.ClientVersion;
 using EvdeVia.UI.Services;
 using EvdeVia.View;
 using EvdeVia.ViewModel;

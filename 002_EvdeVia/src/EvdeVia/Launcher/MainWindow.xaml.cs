@@ -8,7 +8,6 @@ using EvdeVia.Model;
 using EvdeVia.UI.Controls;
 using EvdeVia.View.Controls;
 using EvdeVia.ViewModel;
-using Wpf.Ui.Controls.Interfaces;
 using Wpf.Ui.Mvvm.Contracts;
 
 namespace EvdeVia;
@@ -49,6 +48,8 @@ public partial class MainWindow : BrasatecWindow
     private bool _updateShutdownComplete;
     private bool _ambientParametersSubscribed;
     private SettingsViewModel? _themeSettings;
+    private System.Windows.Threading.DispatcherTimer? _gameSelectorCloseTimer;
+    private Point _resizeStartPointer;
     private ResizeAxis _resizeDominantAxis = ResizeAxis.None;
     private double _resizePointerOffsetX;
     private double _resizePointerOffsetY;

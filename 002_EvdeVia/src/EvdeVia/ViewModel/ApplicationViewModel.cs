@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using EvdeVia.Core;
 using EvdeVia.Helpers;
 using EvdeVia.UI;
 using EvdeVia.UI.Formatting;
@@ -28,12 +27,10 @@ namespace EvdeVia.ViewModel
 {
   [INotifyPropertyChanged]
   public partial class ApplicationViewModel
-        : INotifyPropertyChanged
     {
         private Task? _activeChunkUpdate;
         private bool _chunkUpdateSucceeded;
         private bool _stoppingChunkUpdate;
-        private string WorldAccessLockedMessage => GameProfile.WorldAccessDeniedMessage;
 
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(
@@ -53,7 +50,7 @@ namespace EvdeVia.ViewModel
         private bool _isChunkUpdating;
 
         [ObservableProperty]
-        private string? _chunkStatus;
+        private string? _chunkStatus = "Checking game installation…";
 
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(PauseDownloadCommand), nameof(ResumeDownloadCommand))]
@@ -66,7 +63,6 @@ namespace EvdeVia.ViewModel
         private readonly INewsService _newsService;
         private readonly IDialogService _dialogService;
         private readonly LocalizationService _LocalizationService;
-        private readonly Stopwatch stopwatch;
         [ObservableProperty]
         private string _launcherTitle;
         [ObservableProperty]
@@ -378,7 +374,7 @@ namespace EvdeVia.ViewModel
                 await InstallEasyAntiCheatAfterUpdateAsync(profile, easyAntiCheatBefore, verificationMode, token);
                 _chunkUpdateSucceeded = true;
                 IsPatchingComplete = true;
-                RefreshLoginServers(forceRefresh: true);
+                RefreshLoginServers(refreshAccounts: true);
                 CurrentVersion = result.BuildId;
                 ProgressPercent = 100;
                 PatchAction = PatchAction.Done;

@@ -1,7 +1,12 @@
 using System.Text.Json.Nodes;
 
 namespace EvdeVia.ViewModel;
-public sealed record AccessProfileOption(string Id, string DisplayName);
+public sealed record AccessProfileOption(string Id, string DisplayName)
+{
+    /// <summary>The access-checked games whose status the settings page can show.</summary>
+    public static IReadOnlyList<AccessProfileOption> All { get; } =
+        [new("zallavexworld", "Zallavex UE"), new("zallavex-seasonal", "Zallavex Seasonal")];
+}
 
 public sealed record WorldAccessRequestCharacterOption(
     string DisplayName,

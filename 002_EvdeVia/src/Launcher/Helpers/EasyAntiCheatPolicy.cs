@@ -37,7 +37,9 @@ internal enum EasyAntiCheatFailure
     InvalidInstaller,
     InvalidSettings,
     InstallerFailed,
-    RecordFailed
+    RecordFailed,
+    Cancelled,
+    TimedOut
 }
 
 internal sealed class EasyAntiCheatException : Exception

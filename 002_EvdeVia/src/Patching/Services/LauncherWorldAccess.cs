@@ -7,7 +7,7 @@ namespace EvdeVia.Services;
 /// <summary>Application-wide adapter over the launcher world access service.</summary>
 public static class LauncherWorldAccess
 {
-  private static readonly LauncherProfileAccess Access = new(detached: false);
+  private static readonly LauncherProfileAccess Access = new(seasonal: false);
 
   public static event EventHandler? Changed { add => Access.Changed += value; remove => Access.Changed -= value; }
   public static string? InstallationId => Access.InstallationId;

@@ -5,14 +5,11 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Windows;
-using EvdeVia.Defaults;
 using EvdeVia.Helpers;
 using EvdeVia.Model;
 using EvdeVia.Patching;
 using EvdeVia.Services;
 using EvdeVia.UI;
-using EvdeVia.UI.Admin.UserControls;
-using EvdeVia.UI.Controls.Dialog;
 using EvdeVia.UI.Controls.Interfaces;
 using Microsoft.Win32;
 using System.Security.Cryptography;
@@ -397,6 +394,13 @@ namespace EvdeVia.ViewModel
                 Speed = snapshot.IsActive
                     ? FormatDownloadSpeed(snapshot.EffectiveBytesPerSecond)
                     : string.Empty;
+                DownloadedBytes = snapshot.DownloadedBytes;
+                TotalDownloadBytes = snapshot.TotalBytes;
+                DownloadBytesPerSecond = snapshot.EffectiveBytesPerSecond;
+                EstimatedDownloadTimeRemaining = snapshot.EstimatedTimeRemaining;
+                IsDownloadTelemetryVisible = snapshot.IsActive;
+                _lastAppliedDownloadTelemetryGeneration = generation;
+                _lastAppliedDownloadTelemetrySequence = snapshot.Sequence;
             }
 
             var dispatcher = Application.Current?.Dispatcher;

@@ -1,12 +1,9 @@
 using EvdeVia.Helpers;
-using EvdeVia.Helpers.LauncherAccess;
-using EvdeVia.Logic;
 using EvdeVia.Model;
 using EvdeVia.Patching;
 using EvdeVia.Patching.LauncherAccess;
 using EvdeVia.Services;
 using EvdeVia.View.Controls;
-using EvdeVia.View.Modal;
 using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Collections.Generic;
@@ -20,7 +17,7 @@ using System.Windows.Threading;
 
 namespace EvdeVia.ViewModel
 {
-    public partial class ApplicationViewModel : INotifyPropertyChanged
+    public partial class ApplicationViewModel
     {
         internal async Task EnsureEasyAntiCheatServiceAsync(
             GameProfile profile,
@@ -62,7 +59,7 @@ namespace EvdeVia.ViewModel
             EasyAntiCheatFailure.Cancelled => _LocalizationService.GetValue("The Windows permission prompt for the Easy Anti-Cheat installation was cancelled."),
             EasyAntiCheatFailure.InstallerFailed => _LocalizationService.GetValue("The Easy Anti-Cheat installation failed with exit code {0}.", error.ExitCode ?? -1),
             EasyAntiCheatFailure.TimedOut => _LocalizationService.GetValue("The Easy Anti-Cheat installation did not finish within {0} minutes.", (int)EasyAntiCheatPolicy.InstallTimeout.TotalMinutes),
-            EasyAntiCheatFailure.InstallerMissing => _LocalizationService.GetValue("The Easy Anti-Cheat installer in the game folder is missing or cannot be read."),
+            EasyAntiCheatFailure.MissingInstaller => _LocalizationService.GetValue("The Easy Anti-Cheat installer in the game folder is missing or cannot be read."),
             EasyAntiCheatFailure.InvalidSettings => _LocalizationService.GetValue("The Easy Anti-Cheat settings in the game folder are missing or invalid."),
             _ => _LocalizationService.GetValue("The Easy Anti-Cheat installer could not be started: {0}", error.InnerException?.Message ?? error.Message)
         };

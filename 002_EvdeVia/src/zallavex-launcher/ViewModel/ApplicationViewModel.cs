@@ -12,21 +12,18 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using EvdeVia.Helpers;
-using EvdeVia.Models;
+using EvdeVia.Model;
 using EvdeVia.Patching;
 using EvdeVia.Services;
 using System.Windows;
 using System.Windows.Controls;
-using SharpVectors.Renderers.Wpf;
-using SharpVectors.Converters;
-using EvdeVia.Views;
 using System.ComponentModel;
 using System.Net.Http;
 using System.Threading;
 
 namespace EvdeVia.ViewModel
 {
-    public partial class ApplicationViewModel : INotifyPropertyChanged
+    public partial class ApplicationViewModel
     {
         private async Task<bool> DoInstallation(CancellationToken cancellationToken)
         {
@@ -383,7 +380,7 @@ namespace EvdeVia.ViewModel
                         await Task.Delay(500, token);
                     }
                 },
-                cancellationToken: cancellationToken);
+                token: cancellationToken);
         }
 
         private async Task DownloadInstallationFileSequential(string url, string destinationPath, CancellationToken cancellationToken, string sourceHint = "")
@@ -402,7 +399,7 @@ namespace EvdeVia.ViewModel
 
             if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
             {
-                UpdateLabels(_LocalizationService.GetValue("Installation file already downloaded."), "");
+                UpdateLabels(_LocalizationService.GetValue("Installation file already downloaded."), "", PatchAction.Downloading);
                 return;
             }
 
@@ -436,7 +433,7 @@ namespace EvdeVia.ViewModel
 
             if (existingFileSize >= fullFileSize && fullFileSize > 0)
             {
-                UpdateLabels(_LocalizationService.GetValue("Installation file already downloaded."), "");
+                UpdateLabels(_LocalizationService.GetValue("Installation file already downloaded."), "", PatchAction.Downloading);
                 return;
             }
 

@@ -45,7 +45,7 @@ public partial class NewsUserControl : System.Windows.Controls.UserControl
     {
         if (Window.GetWindow(this) is MainWindow window)
         {
-            window.CloseGameSelector(announce: false, allowFocus: true);
+            window.CloseGameSelector(restoreFocus: false);
         }
 
         if (DataContext is not ApplicationViewModel viewModel)

@@ -76,7 +76,7 @@ internal sealed class LauncherProfileAccess
         {
             await Initialization.WaitAsync(cancellationToken);
             entered = true;
-            var launcherRoot = EvdeVia.Patching.PathPolicy.NormalizeRoot(launcherDirectory, allowCurrentDirectory: true);
+            var launcherRoot = EvdeVia.Patching.PathPolicy.NormalizeRoot(launcherDirectory, requireExisting: true);
             if (service is not null)
             {
                 if (!launcherRoot.Equals(initializedRoot, StringComparison.OrdinalIgnoreCase))

@@ -93,6 +93,7 @@ public sealed partial class AutoFitTextBlock : Decorator
     public double LineHeight => _measurementBlock.LineHeight;
     public TextTrimming TextTrimming => TextTrimming.None;
     public bool FitsAvailableSpace { get; private set; }
+    public Size MeasuredTextSize { get; private set; }
 
     protected override Size MeasureOverride(Size availableSize)
     {

@@ -45,6 +45,20 @@ namespace EvdeVia.View.Controls
                 viewModel.StartAccountCommand.Execute(account);
         }
 
+        private async void ImportButton_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Easy Login (*.json)|*.json" };
+            if (dialog.ShowDialog() == true && DataContext is EasyLoginViewModel viewModel)
+                await viewModel.ImportEasyLoginDataAsync(dialog.FileName);
+        }
+
+        private async void ExportButton_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Easy Login (*.json)|*.json", FileName = "EasyLogin.json" };
+            if (dialog.ShowDialog() == true && DataContext is EasyLoginViewModel viewModel)
+                await viewModel.ExportEasyLoginDataAsync(dialog.FileName);
+        }
+
         private void ViewToggleButton_Click(object sender, RoutedEventArgs e)
         {
             var settings = (App.GetService(typeof(SettingsViewModel)) as SettingsViewModel)?.AppSettings?.EasyLoginSettings;

@@ -18,7 +18,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using EvdeVia.Services;
 using EvdeVia.Services.Interfaces;
-using EvdeVia.UI.Services.Interfaces;
 using System.Security.Principal;
 using System.Windows;
 using EvdeVia.UI.Services;
@@ -27,11 +26,8 @@ using System.Net.Http.Json;
 using System.Net.Http;
 using System.Text.Json;
 using System.IO.Packaging;
-using EvdeVia.Core;
 using EvdeVia.Services;
 using System.Runtime.CompilerServices;
-using EvdeVia.Model.Services;
-using EvdeVia.Core.Model;
 using EvdeVia.Services.Interfaces;
 
 namespace EvdeVia.ViewModel
@@ -39,15 +35,9 @@ namespace EvdeVia.ViewModel
     /// <summary>
     /// Application ViewModel
     /// </summary>
-    public partial class ApplicationViewModel: INotifyPropertyChanged
+    public partial class ApplicationViewModel
     {
-        private string _chunkPhase = string.Empty;
-
-        private string _chunkStatus = "Checking game installation…";
         private Stopwatch stopwatch = new Stopwatch();
-        private readonly object _downloadTelemetryGate = new();
-        private readonly DownloadTelemetryTracker _downloadTelemetry = new();
-        private readonly SemaphoreSlim _easyAntiCheatInstallGate = new(1, 1);
 
         private void ShowChunkProgress(UpdateProgress progress)
         {
@@ -135,10 +125,10 @@ namespace EvdeVia.ViewModel
         }
 
         private Task StartChunkGameAsync(string loginGroup)
-            => StartChunkGameAsync(null, false, loginGroup);
+            => LaunchGameAsync(false, loginGroup, null);
 
         public Task StartChunkEasyLoginAsync(EasyLoginModel model)
-            => StartChunkGameAsync(model, true, model.EffectiveLoginGroup);
+            => LaunchGameAsync(true, model.EffectiveLoginGroup, model);
 
         private async Task StartChunkGameAsync(
             EasyLoginModel? model,
@@ -156,11 +146,11 @@ namespace EvdeVia.ViewModel
             {
                 ShowChunkProgress(new UpdateProgress(
                     "staging",
-                    $"{problem} Retrying in {cooldown} seconds.",
                     1,
                     1,
                     0,
-                    0));
+                    0,
+                    $"{problem} Retrying in {cooldown} seconds."));
                 await Task.Delay(TimeSpan.FromSeconds(cooldown));
                 return !_stoppingChunkUpdate && FslSettings.DoesIntegrityExist(easyLogin);
             }
@@ -229,16 +219,16 @@ namespace EvdeVia.ViewModel
                     false);
                 ShowChunkProgress(new UpdateProgress(
                     "staging",
-                    $"{message} (exit code 0x{exitCode:X8})",
                     1,
                     1,
                     0,
-                    0));
+                    0,
+                    $"{message} (exit code 0x{exitCode:X8})"));
 
                 if (!retry || !await RetryAfterCooldown(message + $" (0x{exitCode:X8})").ConfigureAwait(true))
                 {
                     if (!retry)
-                        await RepairGameAsync();
+                        await RepairGame();
 
                     return;
                 }
@@ -279,7 +269,7 @@ namespace EvdeVia.ViewModel
 
             this.LogoPath = GameProfile.Current.LogoPath;
             _cancellationTokenSource = new CancellationTokenSource();
-            RefreshLoginServers(triggerSelectedAction: false);
+            RefreshLoginServers(refreshAccounts: false);
             InitializeWorldAccessMonitoring();
 
             if (UsesChunkUpdates)
@@ -570,7 +560,7 @@ namespace EvdeVia.ViewModel
                             }
                             stopwatch.Reset();
                             stopwatch.Start();
-                            downloadTelemetryId = BeginDownloadTelemetry();
+                            downloadTelemetryId = BeginDownloadTelemetry(0, null);
                             cancellationToken.ThrowIfCancellationRequested();
                             client.DownloadFileAsync(
                                 new Uri(patch_web_path),
@@ -632,7 +622,7 @@ namespace EvdeVia.ViewModel
                 try
                 {
                     stopwatch.Start();
-                    downloadTelemetryId = BeginDownloadTelemetry();
+                    downloadTelemetryId = BeginDownloadTelemetry(0, null);
                     cancellationToken.ThrowIfCancellationRequested();
                     client.DownloadFileAsync(
                         new Uri(patch_web_path),
@@ -668,7 +658,7 @@ namespace EvdeVia.ViewModel
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                UpdateDownloadState(isDownloading: true, isUpdateComplete: false);
+                UpdateDownloadState(isDownloading: true, isPatchingComplete: false);
 
                 string domain = App.DomainServer;
                 string protoType = "https://";
@@ -718,7 +708,7 @@ namespace EvdeVia.ViewModel
                     UpdateProgress(100, 100, PatchAction.Done);
                     UpdateLabels("", "", PatchAction.Done);
                     UpdatePatchVersionLabel(patchVersionCurrent);
-                    UpdateDownloadState(isDownloading: false, isUpdateComplete: true);
+                    UpdateDownloadState(isDownloading: false, isPatchingComplete: true);
                     return;
                 }
 
@@ -774,7 +764,7 @@ namespace EvdeVia.ViewModel
                                 string errorMessage = _LocalizationService.GetValue("Download failed after {0} attempts. Stopping patching process. Error: {1}", maxRetries, ex.Message);
                                 await ShowErrorDialog("Error!", errorMessage, false).ConfigureAwait(true);
                                 UpdateLabels(errorMessage, "Error", PatchAction.Error);
-                                UpdateDownloadState(isDownloading: false, isUpdateComplete: null);
+                                UpdateDownloadState(isDownloading: false, isPatchingComplete: null);
                                 return; // Halt patching if all retries fail
                             }
                         }
@@ -794,7 +784,7 @@ namespace EvdeVia.ViewModel
                 // Step 9: All Patches Complete
                 UpdateLabels("", "", PatchAction.Done);
                 UpdateProgress(100, 100, PatchAction.Done);
-                UpdateDownloadState(isDownloading: false, isUpdateComplete: true);
+                UpdateDownloadState(isDownloading: false, isPatchingComplete: true);
             }
             catch (OperationCanceledException)
                 when (cancellationToken.IsCancellationRequested)
@@ -805,7 +795,7 @@ namespace EvdeVia.ViewModel
             catch (Exception ex)
             {
                 UpdateLabels("Error: " + ex.Message, "Error", PatchAction.Error);
-                UpdateDownloadState(isDownloading: false, isUpdateComplete: null);
+                UpdateDownloadState(isDownloading: false, isPatchingComplete: null);
             }
         }
     }

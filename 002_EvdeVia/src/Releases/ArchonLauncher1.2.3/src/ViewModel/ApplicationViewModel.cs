@@ -1,9 +1,7 @@
 using EvdeVia.Model;
-using EvdeVia.Installation;
 using EvdeVia.Services;
 using EvdeVia.Helpers;
 using EvdeVia.Patching;
-using EvdeVia.Updates;
 using Wpf.Ui.Controls;
 using System.IO;
 using System.IO.Compression;
@@ -26,6 +24,8 @@ using Path = System.IO.Path;
 using Image = System.Windows.Controls.Image;
 using System.Windows.Controls;
 using System.Windows.Threading;
+
+using LauncherAccess = EvdeVia.Patching.LauncherAccess;
 
 namespace EvdeVia.ViewModel;
 
