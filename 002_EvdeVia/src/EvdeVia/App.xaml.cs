@@ -257,6 +257,7 @@ namespace EvdeVia
             }
 
             var mainWindow = AppHost!.Services.GetRequiredService<MainWindow>();
+            mainWindow.DataContext = _applicationViewModel;
             mainWindow.Show();
 
             base.OnStartup(e);

@@ -14,6 +14,7 @@ public partial class NewsUserControl : System.Windows.Controls.UserControl
     public NewsUserControl()
     {
         InitializeComponent();
+        NewsItems.DataContext = App.GetService<NewsViewModel>();
         Loaded += NewsUserControl_OnLoaded;
         // The dropdown lives in this page's visual tree rather than the
         // window chrome, so it has its own permission handshake with the

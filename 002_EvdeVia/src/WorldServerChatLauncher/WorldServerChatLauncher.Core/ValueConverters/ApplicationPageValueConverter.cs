@@ -1,5 +1,6 @@
 using EvdeVia.Model;
 using EvdeVia.View.Controls;
+using EvdeVia.ViewModel;
 using System;
 using System.Globalization;
 using System.Windows;
@@ -16,7 +17,7 @@ public class ApplicationPageValueConverter : BaseValueConverter<ApplicationPageV
             case ApplicationPage.News:
                 return new NewsUserControl();
             case ApplicationPage.EasyLogin:
-                return new EasyLoginUserControl();
+                return new EasyLoginUserControl { DataContext = App.GetService<EasyLoginViewModel>() };
             case ApplicationPage.Settings:
                 return new SettingsUserControl();
             case ApplicationPage.PatchNotes:
