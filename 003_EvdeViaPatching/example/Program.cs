@@ -15,7 +15,13 @@ var options = new UpdateOptions
     StateDirectory = args[2],
     VerificationMode = UpdateVerificationMode.ChangedFiles,
 };
-var progress = new Progress<UpdateProgress>(p => Console.WriteLine($"{p.Phase,-11} {p.BytesCompleted,12:N0}/{p.BytesTotal,-12:N0} {p.Message}"));
+var progress = new ConsoleProgress();
 var result = await new ChunkUpdateService(new HttpClient()).UpdateAsync(options, progress);
 Console.WriteLine($"Build {result.BuildId}: downloaded {result.DownloadedBytes:N0} bytes, reused {result.ReusedBytes:N0} bytes.");
 return 0;
+
+/// <summary>Prints each progress report as it happens.</summary>
+sealed class ConsoleProgress : IProgress<UpdateProgress>
+{
+    public void Report(UpdateProgress p) => Console.WriteLine($"{p.Phase,-11} {p.BytesCompleted,12:N0}/{p.BytesTotal,-12:N0} {p.Message}");
+}
