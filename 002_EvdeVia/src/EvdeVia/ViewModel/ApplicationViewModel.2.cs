@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using EvdeVia.Helpers;
 using EvdeVia.Model;
 using EvdeVia.Patching;
-using EvdeVia.UI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -12,12 +12,10 @@ using EvdeVia.Helpers;
 using EvdeVia.Model;
 using EvdeVia.Patching;
 using EvdeVia.Patching.Seasonal;
-using EvdeVia.UI;
 using EvdeVia.UI.Controls.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Wpf.Ui.Controls;
 using Task = System.Threading.Tasks.Task;
 
 namespace EvdeVia.ViewModel;

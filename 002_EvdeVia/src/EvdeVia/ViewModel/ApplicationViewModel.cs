@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using EvdeVia.Helpers;
-using EvdeVia.UI;
 using EvdeVia.UI.Formatting;
 using EvdeVia.UI.Services;
 using EvdeVia.Services;
@@ -21,7 +20,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Wpf.Ui;
 
 namespace EvdeVia.ViewModel
 {

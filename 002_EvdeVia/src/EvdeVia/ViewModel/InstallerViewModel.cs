@@ -9,7 +9,6 @@ using EvdeVia.Patching;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using Wpf.Ui.Appearance;
 
 namespace EvdeVia.ViewModel;
 

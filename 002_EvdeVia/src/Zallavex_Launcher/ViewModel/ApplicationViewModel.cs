@@ -9,7 +9,6 @@ using EvdeVia.Helpers;
 using EvdeVia.Model;
 using EvdeVia.Patching;
 using EvdeVia.Services;
-using EvdeVia.UI;
 using EvdeVia.UI.Controls.Interfaces;
 using Microsoft.Win32;
 using System.Security.Cryptography;

@@ -1,7 +1,5 @@
 using EvdeVia.UI.Controls;
 using EvdeVia.UI.Services;
-using Wpf.Ui;
-using Wpf.Ui.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.Concurrent;
 using System.Diagnostics;

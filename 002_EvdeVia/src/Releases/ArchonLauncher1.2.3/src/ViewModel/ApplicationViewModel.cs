@@ -2,7 +2,6 @@ using EvdeVia.Model;
 using EvdeVia.Services;
 using EvdeVia.Helpers;
 using EvdeVia.Patching;
-using Wpf.Ui.Controls;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
