@@ -74,10 +74,7 @@ public class ChunkUpdateTests
             VerificationPaths = ["new.txt"],
             RemovalPaths = ["old.txt"],
         };
-        var chunks = new HttpChunkSource(new HttpClient(), new Uri(site.BaseUri, "store/channel.json"));
-        using var interrupt = new CancellationTokenSource();
-        var progress = new Inline(p => { if (p.Phase == "applying") interrupt.Cancel(); });
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => updater.ApplyAsync(Options(site), target, chunks, scope, progress, interrupt.Token));
+        await InterruptedApplyAsync(site, updater, target, scope);
         var state = Path.Combine(site.Root, "state");
         Assert.True(ChunkUpdateService.HasPendingUpdate(state));
         Assert.False(File.Exists(Path.Combine(site.Root, "game", "new.txt")));
@@ -158,14 +155,19 @@ public class ChunkUpdateTests
         TestSite.Write(source, "a.txt", "a"u8.ToArray());
         var target = await PublishAsync(site, source, "1");
         var updater = new ChunkUpdateService(new HttpClient());
-        var chunks = new HttpChunkSource(new HttpClient(), new Uri(site.BaseUri, "store/channel.json"));
-        using var interrupt = new CancellationTokenSource();
-        var scope = new UpdateScope { JobId = "j", VerificationPaths = ["a.txt"] };
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => updater.ApplyAsync(Options(site), target, chunks, scope,
-            new Inline(p => { if (p.Phase == "applying") interrupt.Cancel(); }), interrupt.Token));
+        await InterruptedApplyAsync(site, updater, target, new UpdateScope { JobId = "j", VerificationPaths = ["a.txt"] });
         await updater.RecoverAsync(Options(site));
         Assert.Equal("a", File.ReadAllText(Path.Combine(site.Root, "game", "a.txt")));
         Assert.False(ChunkUpdateService.HasPendingUpdate(Path.Combine(site.Root, "state")));
+    }
+
+    /// <summary>Stops an apply right after its journal is written, as a crash would.</summary>
+    private static async Task InterruptedApplyAsync(TestSite site, ChunkUpdateService updater, BuildManifest target, UpdateScope scope)
+    {
+        var chunks = new HttpChunkSource(new HttpClient(), new Uri(site.BaseUri, "store/channel.json"));
+        using var interrupt = new CancellationTokenSource();
+        var progress = new Inline(p => { if (p.Phase == "applying") interrupt.Cancel(); });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => updater.ApplyAsync(Options(site), target, chunks, scope, progress, interrupt.Token));
     }
 
     internal sealed class Inline(Action<UpdateProgress> report) : IProgress<UpdateProgress>
