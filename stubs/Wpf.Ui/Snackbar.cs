@@ -30,7 +30,6 @@ namespace Wpf.Ui.Controls
         }
 
         public SymbolRegular Icon { get; private set; }
-        public bool IsShown => Visibility == Visibility.Visible;
 
         public void Show(string title, string message, SymbolRegular icon)
         {

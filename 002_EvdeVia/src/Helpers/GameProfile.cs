@@ -42,7 +42,7 @@ public sealed class GameProfile
 {
     public string InstallationIdentity => "zallavex-launcher";
     private const string SelectionFile = "selected-game.txt";
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
     private static GameProfile? _current;
     private static IReadOnlyList<GameProfile>? _availableGames;
 
