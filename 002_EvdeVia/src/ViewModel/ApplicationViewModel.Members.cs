@@ -49,7 +49,7 @@ public partial class ApplicationViewModel
             dialog.DialogHeight = 550;
             dialog.DialogWidth = 500;
             dialog.CanCloseByOuterArea = canCloseByOuterArea;
-            using var registration = token.Register(dialog.Hide);
+            using var registration = token.Register(() => application.Dispatcher.BeginInvoke(dialog.Hide));
             var pressed = await dialog.ShowAndWaitAsync(true);
             dialog.Hide();
             return pressed;
