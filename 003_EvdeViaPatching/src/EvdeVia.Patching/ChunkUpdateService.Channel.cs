@@ -37,18 +37,8 @@ public sealed partial class ChunkUpdateService
     }
 
     /// <summary>The lock/recover/plan/execute path of <see cref="ApplyAsync"/> for a channel's build.</summary>
-    internal async Task<UpdateResult> ApplyTargetAsync(UpdateOptions options, BuildManifest target, IProgress<UpdateProgress>? progress, CancellationToken token)
-    {
-        var source = new FailoverChunkSource(Channels(options).Select(CreateChunkSource).ToList());
-        using var installLock = AcquireInstallLock(options);
-        using var updateLock = AcquireLock(options);
-        var transaction = new InstallTransaction(options, null, InstalledBuildStore.GetManifestHash(target));
-        await transaction.RecoverAsync(token);
-
-        var previous = await InstalledBuildStore.LoadAsync(options.StateDirectory, options.GameId, token);
-        var plan = UpdatePlan.Create(target, previous, options.VerificationMode, null);
-        return await ExecuteAsync(options, target, previous, plan, source, transaction, progress, token);
-    }
+    internal Task<UpdateResult> ApplyTargetAsync(UpdateOptions options, BuildManifest target, IProgress<UpdateProgress>? progress, CancellationToken token)
+        => LockAndExecuteAsync(options, target, new FailoverChunkSource(Channels(options).Select(CreateChunkSource).ToList()), null, progress, token);
 
     private static List<Uri> Channels(UpdateOptions options) => options.FallbackChannelUris.Prepend(options.ChannelUri!).ToList();
 
