@@ -45,6 +45,7 @@ public sealed class GameProfile
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
     private static GameProfile? _current;
     private static IReadOnlyList<GameProfile>? _availableGames;
+    private static ChunkProfileConfiguration? _chunkSettings;
 
     private GameProfile(string gameId, string displayName, string gameExecutable, string launcherDirectory)
     {
@@ -92,7 +93,8 @@ public sealed class GameProfile
 
     public static IReadOnlyList<GameProfile> AvailableGames => _availableGames ??= Create(LauncherRoot);
 
-    public static ChunkProfileConfiguration ChunkSettings => Current.LoadChunkConfiguration();
+    /// <summary>Read once: the launch checks ask for the Seasonal settings on every command refresh.</summary>
+    public static ChunkProfileConfiguration ChunkSettings => _chunkSettings ??= Current.LoadChunkConfiguration();
     public static SeasonalOverlaySettings SeasonalSettings => ChunkSettings.Seasonal;
     public static string SeasonalLoginGroup => SeasonalSettings.LoginGroup;
 
