@@ -51,7 +51,7 @@ public class LauncherUpdateProgramTests
         RarWriter.Write(patch, ("Game/Data/readme.txt", "new text"u8.ToArray()), ("EvdeVia.exe", "replaced"u8.ToArray()),
             ("Launcher/launcher_update.exe", "helper"u8.ToArray()), ("EvdeVia.Patching.dll", "library"u8.ToArray()));
 
-        var (exitCode, output) = Run(root, patch, root, "42", "en", Path.Combine(root, "EvdeVia.exe"));
+        var (exitCode, output) = Run(root, patch, root, "42", "de", Path.Combine(root, "EvdeVia.exe"));
         Assert.True(exitCode == 0, output);
         Assert.Contains("PROGRESS;;100.00", output);
         Assert.Contains("STATUS;;Extracted Game", output);
@@ -94,7 +94,7 @@ public class LauncherUpdateProgramTests
         var patch = Path.Combine(root, "patch.rar");
         RarWriter.Write(patch, ("Ini/Reference.datx", Pack(changes)), ("Ini/Data.datx", Data(changes)));
 
-        var (exitCode, output) = Run(root, patch, "Game", "7", "en");
+        var (exitCode, output) = Run(root, patch, Path.Combine(root, "Game"), "7", "en");
         Assert.True(exitCode == 0, output);
         Assert.Equal("AgcmUIOPTIONSOFAccount.ini\t0\t4\nMap.ini\t4\t7\nItems.ini\t11\t5\nQuest.ini\t16\t6\n", File.ReadAllText(Path.Combine(folder, "Reference.datx")));
         Assert.Equal("minenew mapitemsquests", File.ReadAllText(Path.Combine(folder, "Data.datx")));

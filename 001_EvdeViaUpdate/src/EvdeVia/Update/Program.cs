@@ -31,7 +31,7 @@ namespace EvdeVia.Update
 		private static void UpdateProgress(float val, string data)
 		{
 			Progress = val;
-			Console.Out.WriteLine($"PROGRESS;;{val:F2}");
+			Console.Out.WriteLine(FormattableString.Invariant($"PROGRESS;;{val:F2}"));
 			Console.Out.Flush();
 			Console.Out.WriteLine("STATUS;;" + data);
 			Console.Out.Flush();
@@ -207,11 +207,7 @@ namespace EvdeVia.Update
 								{
 									string folder = entry.Key.Replace("Reference.datx", "", StringComparison.OrdinalIgnoreCase);
 									RarArchiveEntry data2 = archive.Entries.FirstOrDefault(x => x.Key.Equals(folder + "Data.datx")) ?? throw new NullReferenceException("Missing Data.datx");
-									string path = Path.Combine(
-										DestinationFolder.Replace("/", "\\").Replace("Game\\", string.Empty).Replace("\\Game", string.Empty),
-										folder
-									);
-									if (!DatController.Update(entry.OpenEntryStream(), data2.OpenEntryStream(), path, null, null, "AgcmUIOPTIONSOFA", "AgcmCharactersOf"))
+									if (!DatController.Update(entry.OpenEntryStream(), data2.OpenEntryStream(), extractionDirectory, null, null, "AgcmUIOPTIONSOFA", "AgcmCharactersOf"))
 										throw new InvalidDataException("DAT update failed. Patch version was not advanced.");
 								}
 								else
