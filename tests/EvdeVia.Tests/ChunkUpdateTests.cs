@@ -148,6 +148,27 @@ public class ChunkUpdateTests
     }
 
     [Fact]
+    public async Task A_pause_longer_than_the_request_timeout_does_not_end_the_download()
+    {
+        await using var site = await TestSite.StartAsync();
+        var source = site.Dir("source");
+        TestSite.Write(source, "a.bin", TestSite.Random(1000, 6));
+        await PublishAsync(site, source, "1");
+        var defaults = Options(site);
+        var paused = 0;
+        var http = new HttpClient();
+        (await http.GetAsync(defaults.ChannelUri)).EnsureSuccessStatusCode(); // a warm server, so only the pause can outlast the time-out
+        var options = new UpdateOptions
+        {
+            GameId = defaults.GameId, InstallDirectory = defaults.InstallDirectory, StateDirectory = defaults.StateDirectory,
+            ChannelUri = defaults.ChannelUri, RequestTimeout = TimeSpan.FromSeconds(1),
+            WaitWhilePaused = t => t.CanBeCanceled && Interlocked.Exchange(ref paused, 1) == 0 ? Task.Delay(2000, t) : Task.CompletedTask,
+        };
+        Assert.Equal(1000, (await new ChunkUpdateService(http).UpdateAsync(options)).DownloadedBytes);
+        Assert.Equal(1, paused);
+    }
+
+    [Fact]
     public async Task RecoverAsync_without_a_scope_finishes_the_pending_transaction()
     {
         await using var site = await TestSite.StartAsync();

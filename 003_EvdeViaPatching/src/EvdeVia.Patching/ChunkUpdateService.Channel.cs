@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -97,6 +98,7 @@ public sealed partial class ChunkUpdateService
         var failover = source as FailoverChunkSource ?? new FailoverChunkSource([source]);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeout.CancelAfter(options.RequestTimeout);
+        var requestTime = Stopwatch.StartNew(); // a pause does not count against the request's time-out
         await failover.GetAsync(chunk.Hash, async (stream, cancellation) =>
         {
             long received = 0;
@@ -108,7 +110,11 @@ public sealed partial class ChunkUpdateService
                     int read;
                     while ((read = await stream.ReadAsync(buffer, cancellation)) > 0)
                     {
+                        timeout.CancelAfter(Timeout.InfiniteTimeSpan);
+                        requestTime.Stop();
                         await Pause(options, cancellation);
+                        requestTime.Start();
+                        timeout.CancelAfter(TimeSpan.FromTicks(Math.Max(0, (options.RequestTimeout - requestTime.Elapsed).Ticks)));
                         if ((received += read) > chunk.Length) break;
                         hash.AppendData(buffer, 0, read);
                         await output.WriteAsync(buffer.AsMemory(0, read), cancellation);
