@@ -125,6 +125,18 @@ public class LauncherServiceTests
         Assert.False(File.Exists(Path.Combine(storage, "lease.json")));
         Assert.False(service.IsWorldAllowed);
         Assert.Null(service.ExpiresAtUtc);
+
+        var unverifiable = new LauncherWorldAccessService(
+            new LauncherWorldAccessClient(new HttpClient(new Answer(Envelope(other, now.AddMinutes(1)))), configuration), storage, storageRootDirectory: storage);
+        await unverifiable.InitializeAsync();
+        Assert.Equal(("unavailable", false), (unverifiable.Status, unverifiable.IsWorldAllowed));
+    }
+
+    /// <summary>An access server that answers 200 with the given body.</summary>
+    private sealed class Answer(byte[] body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+            => Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
     }
 
     [Fact]

@@ -63,7 +63,7 @@ public sealed class LauncherWorldAccessService(LauncherWorldAccessClient client,
             InstallTransaction.WriteAtomic(cacheDirectory, CachePath, lease.Envelope);
         }
         catch (LauncherWorldAccessRefusedException) { DropLease("denied"); }
-        catch (Exception error) when (error is HttpRequestException or IOException or OperationCanceledException && !token.IsCancellationRequested)
+        catch (Exception error) when (error is HttpRequestException or IOException or InvalidDataException or OperationCanceledException && !token.IsCancellationRequested)
         {
             // Not reachable or not verifiable: a still-valid cached lease stays in force until it expires.
             failureStatus = "unavailable";
