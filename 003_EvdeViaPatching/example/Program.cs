@@ -16,9 +16,17 @@ var options = new UpdateOptions
     VerificationMode = UpdateVerificationMode.ChangedFiles,
 };
 var progress = new ConsoleProgress();
-var result = await new ChunkUpdateService(new HttpClient()).UpdateAsync(options, progress);
-Console.WriteLine($"Build {result.BuildId}: downloaded {result.DownloadedBytes:N0} bytes, reused {result.ReusedBytes:N0} bytes.");
-return 0;
+try
+{
+    var result = await new ChunkUpdateService(new HttpClient()).UpdateAsync(options, progress);
+    Console.WriteLine($"Build {result.BuildId}: downloaded {result.DownloadedBytes:N0} bytes, reused {result.ReusedBytes:N0} bytes.");
+    return 0;
+}
+catch (Exception error) when (error is IOException or InvalidDataException or HttpRequestException or UnauthorizedAccessException)
+{
+    Console.Error.WriteLine(error.InnerException is null ? error.Message : $"{error.Message} {error.InnerException.Message}");
+    return 1;
+}
 
 /// <summary>Prints each progress report as it happens.</summary>
 sealed class ConsoleProgress : IProgress<UpdateProgress>
