@@ -297,6 +297,8 @@ namespace EvdeVia.ViewModel
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
+                if (!IsInstallationComplete() && !await DoInstallation(cancellationToken).ConfigureAwait(true))
+                    return;
                 await DoPatchResumable(cancellationToken).ConfigureAwait(true);
                 cancellationToken.ThrowIfCancellationRequested();
             }
@@ -315,8 +317,12 @@ namespace EvdeVia.ViewModel
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    IsReadyToLaunch = true;
-                    IsArchiveUpdating = false;
+                    // Runs on a pool thread: IsArchiveUpdating notifies commands, which WPF accepts only on the UI thread.
+                    Application.Current?.Dispatcher.Invoke(() =>
+                    {
+                        IsReadyToLaunch = true;
+                        IsArchiveUpdating = false;
+                    });
                 }
             }
         }
