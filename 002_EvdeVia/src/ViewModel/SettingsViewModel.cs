@@ -102,22 +102,24 @@ public partial class SettingsViewModel : ObservableObject, IHostedService
 
     public Task StopAsync(CancellationToken cancellationToken) => SaveAppSettingsAsync();
 
+    /// <summary>Writes the settings without yielding, so the save that runs as the window closes is done before the process ends.</summary>
     [RelayCommand]
-    public async Task SaveAppSettingsAsync()
+    public Task SaveAppSettingsAsync()
     {
-        await _saveGate.WaitAsync();
+        _saveGate.Wait();
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
             var temporary = SettingsPath + ".tmp";
-            await using (var stream = File.Create(temporary))
-                await JsonSerializer.SerializeAsync(stream, AppSettings, JsonOptions);
+            using (var stream = File.Create(temporary))
+                JsonSerializer.Serialize(stream, AppSettings, JsonOptions);
             File.Move(temporary, SettingsPath, overwrite: true);
         }
         finally
         {
             _saveGate.Release();
         }
+        return Task.CompletedTask;
     }
 
     /// <summary>The default window size: the design size scaled to fit 90% of the monitor's work area.</summary>

@@ -60,6 +60,7 @@ public partial class EasyLoginViewModel : IHostedService
 
     private static EasyLoginSettings ServerFilterSettings =>
         App.AppHost != null ? App.GetService<SettingsViewModel>()?.AppSettings?.EasyLoginSettings : null;
+    public EasyLoginSettings EasyLoginSettings => ServerFilterSettings;
 
     public string SelectedServerFilterValue
     {
@@ -251,6 +252,16 @@ public partial class EasyLoginViewModel : IHostedService
             if (pos == "0") model.Characters.Middle = name;
             else if (pos == "1") model.Characters.Left = name;
             else if (pos == "2") model.Characters.Right = name;
+        }
+
+        AccountsListView.Refresh();
+        try
+        {
+            await SaveEasyLoginStream();
+        }
+        catch (Exception e)
+        {
+            await ShowErrorDialog("Error", e.Message);
         }
     }
 
@@ -527,10 +538,11 @@ public partial class EasyLoginViewModel : IHostedService
             return true;
 
         var lowerCaseSearch = SearchString.ToLower();
+        var settings = ServerFilterSettings; // without settings: the defaults, account names only
 
-        if ((c?.AccountName != null && c.AccountName.ToLower().Contains(lowerCaseSearch)) ||
-            (c?.Description != null && c.Description.ToLower().Contains(lowerCaseSearch)) ||
-            (c?.Characters != null && c.Characters.Contains(lowerCaseSearch)))
+        if ((settings?.SearchAccounts != false && c?.AccountName != null && c.AccountName.ToLower().Contains(lowerCaseSearch)) ||
+            (settings?.SearchDescription == true && c?.Description != null && c.Description.ToLower().Contains(lowerCaseSearch)) ||
+            (settings?.SearchCharacters == true && c?.Characters != null && c.Characters.Contains(lowerCaseSearch)))
             return true;
 
         return false;
