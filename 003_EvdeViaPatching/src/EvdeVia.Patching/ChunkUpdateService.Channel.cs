@@ -110,11 +110,15 @@ public sealed partial class ChunkUpdateService
                     int read;
                     while ((read = await stream.ReadAsync(buffer, cancellation)) > 0)
                     {
-                        timeout.CancelAfter(Timeout.InfiniteTimeSpan);
-                        requestTime.Stop();
-                        await Pause(options, cancellation);
-                        requestTime.Start();
-                        timeout.CancelAfter(TimeSpan.FromTicks(Math.Max(0, (options.RequestTimeout - requestTime.Elapsed).Ticks)));
+                        var pause = Pause(options, cancellation);
+                        if (!pause.IsCompleted)
+                        {
+                            timeout.CancelAfter(Timeout.InfiniteTimeSpan);
+                            requestTime.Stop();
+                            await pause;
+                            requestTime.Start();
+                            timeout.CancelAfter(TimeSpan.FromTicks(Math.Max(0, (options.RequestTimeout - requestTime.Elapsed).Ticks)));
+                        }
                         if ((received += read) > chunk.Length) break;
                         hash.AppendData(buffer, 0, read);
                         await output.WriteAsync(buffer.AsMemory(0, read), cancellation);

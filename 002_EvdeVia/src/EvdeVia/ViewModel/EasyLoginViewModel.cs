@@ -527,7 +527,8 @@ public partial class EasyLoginViewModel : IHostedService
     {
         var c = o as EasyLoginModel;
 
-        var serverFilter = ReadFilterGroup(ServerFilterSettings?.ServerFilter);
+        var settings = ServerFilterSettings; // without settings: the defaults, account names only
+        var serverFilter = ReadFilterGroup(settings?.ServerFilter);
         if (serverFilter is not null && c is not null
             && !string.Equals(c.EffectiveLoginGroup, serverFilter, StringComparison.OrdinalIgnoreCase))
         {
@@ -538,7 +539,6 @@ public partial class EasyLoginViewModel : IHostedService
             return true;
 
         var lowerCaseSearch = SearchString.ToLower();
-        var settings = ServerFilterSettings; // without settings: the defaults, account names only
 
         if ((settings?.SearchAccounts != false && c?.AccountName != null && c.AccountName.ToLower().Contains(lowerCaseSearch)) ||
             (settings?.SearchDescription == true && c?.Description != null && c.Description.ToLower().Contains(lowerCaseSearch)) ||
