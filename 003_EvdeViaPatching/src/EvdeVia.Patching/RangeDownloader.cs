@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using Microsoft.Win32.SafeHandles;
@@ -186,23 +187,31 @@ public static class RangeDownloader
         long offset = (long)segment * SegmentBytes;
         long size = SegmentLength(segment, length);
 
-        using var perAttempt = CancellationTokenSource.CreateLinkedTokenSource(token);
-        perAttempt.CancelAfter(SegmentTimeout);
-
         // The one retry loop. A healthy peer mirror can finish the remainder, and only
         // when the whole point fails is the parent named in the exception.
         byte[] buffer = await failover.GetAsync(
             $"{offset}-{offset + size - 1}",
-            async (stream, _) =>
+            async (stream, cancellation) =>
             {
+                // Each attempt has its own time-out; a pause does not count against it.
+                using var perAttempt = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+                perAttempt.CancelAfter(SegmentTimeout);
+                var attemptTime = Stopwatch.StartNew();
                 byte[] data = ArrayPool<byte>.Shared.Rent((int)size);
                 try
                 {
                     int filled = 0;
                     while (filled < size)
                     {
-                        if (waitWhilePaused is not null)
-                            await waitWhilePaused(perAttempt.Token);
+                        var pause = waitWhilePaused?.Invoke(perAttempt.Token) ?? Task.CompletedTask;
+                        if (!pause.IsCompleted)
+                        {
+                            perAttempt.CancelAfter(Timeout.InfiniteTimeSpan);
+                            attemptTime.Stop();
+                            await pause;
+                            attemptTime.Start();
+                            perAttempt.CancelAfter(TimeSpan.FromTicks(Math.Max(0, (SegmentTimeout - attemptTime.Elapsed).Ticks)));
+                        }
                         int read = await stream.ReadAsync(data.AsMemory(filled, (int)(size - filled)),
                             perAttempt.Token);
                         if (read == 0)
@@ -218,7 +227,7 @@ public static class RangeDownloader
                     throw;
                 }
             },
-            perAttempt.Token);
+            token);
 
         try
         {

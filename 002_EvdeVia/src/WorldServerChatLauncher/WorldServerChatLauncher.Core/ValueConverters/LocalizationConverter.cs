@@ -28,7 +28,7 @@ public class LocalizationConverter : IMultiValueConverter
         }
 
         var languageValue = values.FirstOrDefault(v => v is string);
-        return localizationService.GetValue(languageValue.ToString()) ?? localizationService.GetValue(_alternativeKey);
+        return localizationService.GetValue(languageValue?.ToString() ?? _alternativeKey) ?? localizationService.GetValue(_alternativeKey);
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
