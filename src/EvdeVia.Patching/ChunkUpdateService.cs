@@ -104,9 +104,9 @@ public sealed partial class ChunkUpdateService
             Report("checking", verified, verificationTotal, ++verifiedFiles, plan.VerificationFiles.Count, file.Path);
         }
 
-        bool writeSeasonConfig = options.GameId == "zallavex-seasonal" && changed.Any(f => f.Path == "ZallavexWorld/Config/Seasonal/launcher.json");
-        if (options.GameId == "zallavex-seasonal" && !writeSeasonConfig)
-            await SeasonalOverlayPolicy.ValidateMetadataAsync(PathPolicy.Resolve(options.InstallDirectory, "ZallavexWorld/Config/Seasonal/launcher.json"), token);
+        bool writeSeasonConfig = options.GameId == SeasonalOverlayPolicy.GameId && changed.Any(f => f.Path == SeasonalOverlayPolicy.MetadataPath);
+        if (options.GameId == SeasonalOverlayPolicy.GameId && !writeSeasonConfig)
+            await SeasonalOverlayPolicy.ValidateMetadataAsync(PathPolicy.Resolve(options.InstallDirectory, SeasonalOverlayPolicy.MetadataPath), token);
 
         if (changed.Count == 0 && removals.Count == 0
             && previous is not null && InstalledBuildStore.GetManifestHash(target) == InstalledBuildStore.GetManifestHash(previous))
@@ -296,7 +296,7 @@ public sealed partial class ChunkUpdateService
         }
 
         if (writeSeasonConfig)
-            await SeasonalOverlayPolicy.ValidateMetadataAsync(transaction.Stage("ZallavexWorld/Config/Seasonal/launcher.json"), token);
+            await SeasonalOverlayPolicy.ValidateMetadataAsync(transaction.Stage(SeasonalOverlayPolicy.MetadataPath), token);
 
         await Pause(options, token);
         Report("applying", 0, 0, 0, changed.Count + removals.Count, "Applying verified files.");
@@ -353,12 +353,12 @@ public sealed partial class ChunkUpdateService
         try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
         catch (IOException error) { throw new IOException("Another launcher is updating this installation.", error); }
     }
-    private static IDisposable? AcquireInstallLock(UpdateOptions options) => options.UseInstallRootLock || options.GameId == "zallavex-seasonal"
+    private static IDisposable? AcquireInstallLock(UpdateOptions options) => options.UseInstallRootLock || options.GameId == SeasonalOverlayPolicy.GameId
         ? InstallRootLock.Acquire(options.InstallDirectory) : null;
 
     private static void ValidateSeasonalScope(UpdateOptions options, BuildManifest target, UpdateScope scope)
     {
-        if (options.GameId == "zallavex-seasonal" && !scope.VerificationPaths.ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(target.Files.Select(file => file.Path)))
+        if (options.GameId == SeasonalOverlayPolicy.GameId && !scope.VerificationPaths.ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(target.Files.Select(file => file.Path)))
             throw new InvalidDataException("Seasonal updates must verify every file in their overlay.");
     }
 
@@ -366,8 +366,8 @@ public sealed partial class ChunkUpdateService
     {
         ArgumentNullException.ThrowIfNull(options);
         if (string.IsNullOrWhiteSpace(options.GameId)) throw new ArgumentException("A game ID is required.");
-        const int MaxGearCutConnections = 32;
-        if (options.MaxParallelDownloads is < 1 or > MaxGearCutConnections)
+        const int MaxConnections = 32;
+        if (options.MaxParallelDownloads is < 1 or > MaxConnections)
             throw new ArgumentOutOfRangeException(nameof(options.MaxParallelDownloads));
         if (!Enum.IsDefined(options.VerificationMode)) throw new ArgumentOutOfRangeException(nameof(options.VerificationMode));
         if (options.RequestTimeout <= TimeSpan.Zero || options.RequestTimeout > TimeSpan.FromDays(1))
@@ -389,7 +389,7 @@ public sealed partial class ChunkUpdateService
         {
             GameId = options.GameId, InstallDirectory = install, StateDirectory = state,
             ChannelUri = options.ChannelUri, FallbackChannelUris = options.FallbackChannelUris.ToArray(), MaxParallelDownloads = options.MaxParallelDownloads,
-            VerificationMode = options.GameId == "zallavex-seasonal" ? UpdateVerificationMode.VerifyAll : options.VerificationMode,
+            VerificationMode = options.GameId == SeasonalOverlayPolicy.GameId ? UpdateVerificationMode.VerifyAll : options.VerificationMode,
             UseInstallRootLock = options.UseInstallRootLock,
             RequestTimeout = options.RequestTimeout, WaitWhilePaused = options.WaitWhilePaused, IsGameRunning = options.IsGameRunning
         };

@@ -37,8 +37,7 @@ public static class RangeDownloader
         using var probeCancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
         probeCancellation.CancelAfter(TimeSpan.FromSeconds(30));
         using var request = new HttpRequestMessage(HttpMethod.Head, url);
-        HttpResponseMessage response;
-        response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
+        HttpResponseMessage response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
             probeCancellation.Token);
 
         using (response)
@@ -115,7 +114,7 @@ public static class RangeDownloader
         SaveState(destination, length, done);
 
         var failover = new FailoverChunkSource(sources.Select(url =>
-            (IChunkSource)new HttpRangeSource(http, url, length)).ToList());
+            new HttpRangeSource(http, url, length)).ToList());
         long received = Enumerable.Range(0, done.Length)
             .Select(i => done[i] ? SegmentLength(i, length) : 0L).Sum();
         int connections = 0;

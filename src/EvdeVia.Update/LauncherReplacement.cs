@@ -19,7 +19,7 @@ public static class LauncherReplacement
         var applyRequested = false;
         var swapped = false;
         var rolledBack = false;
-        FileStream? staging = null;
+        FileStream? targetLock = null;
         Process? parent = null;
         int? restartedProcessId = null;
         try
@@ -32,7 +32,7 @@ public static class LauncherReplacement
                 throw new InvalidDataException("Replacement helper must run from the exact staged replacement-helper.exe.");
             if (File.Exists(paths.BackupPath) || File.Exists(paths.ReadyPath) || File.Exists(paths.ApplyPath) ||
                 File.Exists(paths.ResultPath)) throw new InvalidDataException("Launcher replacement stage has already been used.");
-            staging = new FileStream(paths.LockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            targetLock = new FileStream(paths.LockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             VerifyOriginal(paths, request);
             LauncherUpdateValidator.VerifyPayload(paths.StagedPath, request.Size, request.Sha256, true);
             VerifyNativeVersion(paths, request);
@@ -118,7 +118,7 @@ public static class LauncherReplacement
         finally
         {
             parent?.Dispose();
-            staging?.Dispose();
+            targetLock?.Dispose();
         }
     }
 
@@ -129,7 +129,7 @@ public static class LauncherReplacement
         if (!Path.GetFileName(canonicalPath).Equals("request.json", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Replacement descriptor must be the staged request.json.");
         using var stream = new FileStream(canonicalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        if (stream.Length is <= 0 or > 65_536) throw new InvalidDataException("Replacement descriptor exceeds its size limit.");
+        if (stream.Length is <= 0 or > LauncherUpdateProtocol.MaxRequestBytes) throw new InvalidDataException("Replacement descriptor exceeds its size limit.");
         return JsonSerializer.Deserialize<LauncherReplacementRequest>(stream, LauncherUpdateProtocol.JsonOptions) ??
                throw new InvalidDataException("Replacement descriptor is empty.");
     }

@@ -62,8 +62,8 @@ namespace EvdeVia.Update
 				return;
 			}
 
-			Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo(args[3].ToString());
-			Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(args[3].ToString());
+			Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo(args[3]);
+			Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(args[3]);
 
 			SourceFile = args[0];
 			DestinationFolder = args[1];
@@ -146,8 +146,8 @@ namespace EvdeVia.Update
 					&& Path.GetExtension(x.Key).Equals(".exe", StringComparison.OrdinalIgnoreCase)))
 				{
 					var targetPath = launcherPolicy.ResolveTarget(entry.Key);
-					var best = Path.GetFileNameWithoutExtension(targetPath);
-					Process[] processesByName = Process.GetProcessesByName(best);
+					var processName = Path.GetFileNameWithoutExtension(targetPath);
+					Process[] processesByName = Process.GetProcessesByName(processName);
 					foreach (Process process in processesByName)
 					{
 						// Never kill this process
@@ -206,8 +206,8 @@ namespace EvdeVia.Update
 								if (file.Name.Equals("Reference.datx", StringComparison.OrdinalIgnoreCase))
 								{
 									string folder = entry.Key.Replace("Reference.datx", "", StringComparison.OrdinalIgnoreCase);
-									RarArchiveEntry data2 = archive.Entries.FirstOrDefault(x => x.Key.Equals(folder + "Data.datx")) ?? throw new NullReferenceException("Missing Data.datx");
-									if (!DatController.Update(entry.OpenEntryStream(), data2.OpenEntryStream(), extractionDirectory, null, null, "AgcmUIOPTIONSOFA", "AgcmCharactersOf"))
+									RarArchiveEntry dataEntry = archive.Entries.FirstOrDefault(x => x.Key.Equals(folder + "Data.datx")) ?? throw new NullReferenceException("Missing Data.datx");
+									if (!DatController.Update(entry.OpenEntryStream(), dataEntry.OpenEntryStream(), extractionDirectory, null, null, "AgcmUIOPTIONSOFA", "AgcmCharactersOf"))
 										throw new InvalidDataException("DAT update failed. Patch version was not advanced.");
 								}
 								else

@@ -103,10 +103,10 @@ public static class LauncherUpdateValidator
             request.Arguments.Sum(argument => argument.Length + 3L) > 30000)
             throw new InvalidDataException("Launcher restart arguments are invalid or too long.");
 
-        string request_ = PathPolicy.NormalizeRoot(requestPath, true);
-        if (!Path.GetFileName(request_).Equals("request.json", StringComparison.OrdinalIgnoreCase))
+        string requestFile = PathPolicy.NormalizeRoot(requestPath, true);
+        if (!Path.GetFileName(requestFile).Equals("request.json", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Launcher replacement descriptor must be request.json.");
-        string staging = ValidateStageDirectory(Path.GetDirectoryName(request_)!);
+        string staging = ValidateStageDirectory(Path.GetDirectoryName(requestFile)!);
         string root = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(staging)!)!)!;
         string target = PathPolicy.NormalizeRoot(request.TargetPath, true);
         string payload = PathPolicy.NormalizeRoot(request.StagedPath, true);
@@ -122,7 +122,7 @@ public static class LauncherUpdateValidator
         var paths = new ValidatedLauncherReplacementPaths(
             root,
             staging,
-            request_,
+            requestFile,
             target,
             payload,
             Path.Combine(staging, "replacement-helper.exe"),
@@ -177,7 +177,7 @@ public static class LauncherUpdateValidator
 
     private static void ValidateSize(long size)
     {
-        if (size <= 0 || size > 512L * 1024 * 1024)
+        if (size <= 0 || size > LauncherUpdateProtocol.MaxPayloadBytes)
             throw new InvalidDataException("Launcher payload size is invalid or exceeds the 512 MiB limit.");
     }
 

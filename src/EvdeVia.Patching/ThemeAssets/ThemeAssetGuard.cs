@@ -31,7 +31,7 @@ public static class ThemeAssetGuard
             if (chunks > MaxChunkReferences)
                 throw new InvalidDataException("Theme manifest contains too many blocks.");
             for (var index = 0; index < file.Chunks.Count - 1; index++)
-                if (file.Chunks[index].Length < 262_144)
+                if (file.Chunks[index].Length < GearChunker.MinSize)
                     throw new InvalidDataException("Theme manifest contains a noncanonical gear block.");
         }
         if (catalogs != 1)
