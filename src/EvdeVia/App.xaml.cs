@@ -154,7 +154,6 @@ namespace EvdeVia
             try
             {
                 var resourcePath = "EvdeVia.Resources." + resourceName;
-                var _ = Assembly.GetExecutingAssembly().GetManifestResourceNames();
 
                 using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath);
 
@@ -166,12 +165,12 @@ namespace EvdeVia
                     using var fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                     if (stream.Length == fileStream.Length)
                     {
-                        var buffer = new byte[fileStream.Length];
-                        var buffer2 = new byte[stream.Length];
-                        fileStream.Read(buffer, 0, (int)fileStream.Length);
-                        stream.Read(buffer2, 0, (int)stream.Length);
+                        var fileBytes = new byte[fileStream.Length];
+                        var resourceBytes = new byte[stream.Length];
+                        fileStream.Read(fileBytes, 0, (int)fileStream.Length);
+                        stream.Read(resourceBytes, 0, (int)stream.Length);
                         
-                        if (buffer.SequenceEqual(buffer2))
+                        if (fileBytes.SequenceEqual(resourceBytes))
                             return true;
 
                         stream.Seek(0, SeekOrigin.Begin);
@@ -208,13 +207,13 @@ namespace EvdeVia
         {
             var resources = Current.Resources;
             var accentColor = Color.FromRgb(139, 92, 246);
-            var accentLight = Color.FromRgb(76, 29, 149); // Darker
-            var accentLight3 = Color.FromRgb(167, 139, 250); // Paler
+            var accentDarker = Color.FromRgb(76, 29, 149);
+            var accentBrighter = Color.FromRgb(167, 139, 250);
 
             Accent.Apply(accentColor, ThemeType.Dark, false);
             resources["AccentColor"] = accentColor;
-            resources["AccentColorDarker"] = accentLight;
-            resources["AccentColorBrighter"] = accentLight3;
+            resources["AccentColorDarker"] = accentDarker;
+            resources["AccentColorBrighter"] = accentBrighter;
 
             if (_uninstallRequested)
             {

@@ -164,7 +164,7 @@ public sealed class GameProfile
     {
         if (File.Exists(Path.Combine(directory, "Launcher", "PatchVersion.txt")) || Directory.Exists(Path.Combine(directory, "Game")))
             return "zallavex";
-        if (File.Exists(Path.Combine(directory, "Launcher", "State", "zallavexworld", "installed-manifest.json")))
+        if (File.Exists(Path.Combine(directory, "Launcher", "State", "zallavexworld", EvdeVia.Patching.InstalledBuildStore.ReceiptFileName)))
             return "zallavexworld";
         return null;
     }

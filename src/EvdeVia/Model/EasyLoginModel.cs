@@ -86,7 +86,7 @@ namespace EvdeVia.Model
         public object Clone()
         {
             EasyLoginModel easyLoginModel = (EasyLoginModel)MemberwiseClone();
-            easyLoginModel.Characters = Characters == null ? (EasyLoginCharacter)null : (EasyLoginCharacter)Characters.Clone();
+            easyLoginModel.Characters = Characters == null ? null : (EasyLoginCharacter)Characters.Clone();
             easyLoginModel.Icon = Icon == null
                 ? new EasyLoginIconModel()
                 : (EasyLoginIconModel)Icon.Clone();

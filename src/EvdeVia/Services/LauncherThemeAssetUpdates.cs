@@ -75,7 +75,7 @@ internal static class LauncherThemeAssetUpdates
       if (updated is null) return false;
       cancellation.Token.ThrowIfCancellationRequested();
       LauncherThemeCatalog.ValidateCatalog(content);
-      var installed = await InstalledBuildStore.LoadAsync(state, "zallavex-launcher-themes", cancellation.Token)
+      var installed = await InstalledBuildStore.LoadAsync(state, ThemeAssetGuard.GameId, cancellation.Token)
         ?? throw new InvalidDataException("Theme installation receipt is missing.");
       var identity = InstalledBuildStore.GetManifestHash(installed);
       var relativeRelease = "Releases/" + installed.BuildId + "-" + identity[..16];

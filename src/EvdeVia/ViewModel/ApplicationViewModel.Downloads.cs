@@ -69,16 +69,16 @@ namespace EvdeVia.ViewModel
                     UpdateLabels(_LocalizationService.GetValue("Paused patching...", false), "", PatchAction.Paused);
                 }
 
-                float overalProgress = (float)totalBytesReceived / fullFileSize * 100f;
-                var totalProgress = ((float)(patchNumber) / (float)totalPatches) * 100;
+                float overallProgress = (float)totalBytesReceived / fullFileSize * 100f;
+                var totalProgress = (float)patchNumber / totalPatches * 100;
 
                 if (speedTimer.ElapsedMilliseconds >= 200)
                 {
                     var speed = ReportDownloadTelemetry(downloadTelemetryId, totalBytesReceived, fullFileSize).BytesPerSecond;
                     var speedMb = speed / 1024d / 1024d;
                     speedTimer.Restart();
-                    UpdateProgress(overalProgress, totalProgress, PatchAction.Downloading);
-                    UpdateLabels(_LocalizationService.GetValue("Downloading Patch {0} of {1} {2}MB/{3}MB ({4}%) @ {5} MB/s", patchNumber,totalPatches, totalBytesReceived / 1024 / 1024, fullFileSize / 1024 / 1024, overalProgress.ToString("0.00"), speedMb.ToString("0.00")), "", PatchAction.Downloading);
+                    UpdateProgress(overallProgress, totalProgress, PatchAction.Downloading);
+                    UpdateLabels(_LocalizationService.GetValue("Downloading Patch {0} of {1} {2}MB/{3}MB ({4}%) @ {5} MB/s", patchNumber,totalPatches, totalBytesReceived / 1024 / 1024, fullFileSize / 1024 / 1024, overallProgress.ToString("0.00"), speedMb.ToString("0.00")), "", PatchAction.Downloading);
                 }
             }
 
@@ -240,9 +240,9 @@ namespace EvdeVia.ViewModel
                     await EnsureEasyAntiCheatServiceAsync(GameProfile.Current, antiCheat);
                 proc = Process.Start(info);
                 #pragma warning restore CA1416 // This call site is reachable on all platforms. 'Process.Start(ProcessStartInfo)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
-                MainWindow mw = App.GetService<MainWindow>();
-                if (mw != null)
-                    mw.WindowState = WindowState.Minimized;
+                MainWindow mainWindow = App.GetService<MainWindow>();
+                if (mainWindow != null)
+                    mainWindow.WindowState = WindowState.Minimized;
             }
             catch (Exception e)
             {

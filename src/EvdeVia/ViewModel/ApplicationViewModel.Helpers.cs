@@ -12,7 +12,7 @@ using Wpf.Ui.Common;
 
 namespace EvdeVia.ViewModel;
 
-/// <summary>Members the other parts call that no part declared.</summary>
+/// <summary>The error dialog, the installation download and the steps around an Easy Login client start.</summary>
 public partial class ApplicationViewModel
 {
     private const int MaximumSecurityStartAttempts = 3;

@@ -184,7 +184,7 @@ namespace EvdeVia.ViewModel
 
                 int retryCount = 0;
                 bool downloadSuccess = false;
-                while (retryCount < 3 && !downloadSuccess)
+                while (retryCount < MaxRetries && !downloadSuccess)
                 {
                     try
                     {
@@ -196,16 +196,16 @@ namespace EvdeVia.ViewModel
                         cancellationToken.ThrowIfCancellationRequested();
 
                         retryCount++;
-                        UpdateLabels(_LocalizationService.GetValue("Download failed (Attempt {0}/{1}). Retrying...", retryCount, 3), "", PatchAction.Downloading);
+                        UpdateLabels(_LocalizationService.GetValue("Download failed (Attempt {0}/{1}). Retrying...", retryCount, MaxRetries), "", PatchAction.Downloading);
 
                         await Task.Delay(2000, cancellationToken);
 
-                        if (retryCount >= 3)
+                        if (retryCount >= MaxRetries)
                         {
-                            string errorMsgX = _LocalizationService.GetValue("Download failed after {0} attempts. Stopping installation. Error: {1}", 3, ex.Message);
-                            await ShowErrorDialog("Error!", errorMsgX);
+                            string errorMessage = _LocalizationService.GetValue("Download failed after {0} attempts. Stopping installation. Error: {1}", MaxRetries, ex.Message);
+                            await ShowErrorDialog("Error!", errorMessage);
 
-                            UpdateLabels(errorMsgX, "Error", PatchAction.Error);
+                            UpdateLabels(errorMessage, "Error", PatchAction.Error);
                             UpdateDownloadState(false);
 
                             return false;
@@ -217,8 +217,8 @@ namespace EvdeVia.ViewModel
 
                 UpdateLabels(_LocalizationService.GetValue("Extracting game files..."), "", PatchAction.Extracting);
 
-                bool extractionSuccess2 = await ExtractInstallation(installationFilePath, "./");
-                if (!extractionSuccess2)
+                bool downloadedFileExtracted = await ExtractInstallation(installationFilePath, "./");
+                if (!downloadedFileExtracted)
                 {
                     string errorMessage = _LocalizationService.GetValue("Failed to extract installation file.");
                     await ShowErrorDialog("Error!", errorMessage);
@@ -621,7 +621,7 @@ namespace EvdeVia.ViewModel
                     profile.LauncherDirectory);
                 bool hadInstalledBuild = File.Exists(
                     Path.Combine(profile.SharedUpdateStateDirectory,
-                        "installed-manifest.json"));
+                        InstalledBuildStore.ReceiptFileName));
                 return new EasyAntiCheatUpdateState(
                     hadInstalledBuild,
                     EasyAntiCheatPolicy.CaptureFileState(

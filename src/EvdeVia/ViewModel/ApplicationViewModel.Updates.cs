@@ -203,7 +203,7 @@ namespace EvdeVia.ViewModel
                 }
 
                 int exitCode = SafeExitCode(process);
-                bool _ = await ClientLoginServerResolver.RemoveMatchingClientAsync(
+                _ = await ClientLoginServerResolver.RemoveMatchingClientAsync(
                     $"Brasatec_{loginGroup}.exe",
                     _activeClientLoginServer,
                     ex => Debug.WriteLine(ex.Message)).ConfigureAwait(false);
@@ -577,12 +577,12 @@ namespace EvdeVia.ViewModel
                                 client.CancelAsync();
 
                             terminal = false;
-                            UpdateProgress(100, (float)patch_version_current / (float)patch_version_server * 100, PatchAction.Downloading);
+                            UpdateProgress(100, (float)patch_version_current / patch_version_server * 100, PatchAction.Downloading);
                         }
                         else
                         {
                             UpdateLabels("", "", PatchAction.Done);
-                            UpdateProgress(100, (float)patch_version_current / (float)patch_version_server * 100, PatchAction.Done);
+                            UpdateProgress(100, (float)patch_version_current / patch_version_server * 100, PatchAction.Done);
                         }
                     }
                     catch (OperationCanceledException)
@@ -619,7 +619,7 @@ namespace EvdeVia.ViewModel
                         callbackDownloadId,
                         e.BytesReceived,
                         e.TotalBytesToReceive < 0 ? null : e.TotalBytesToReceive);
-                    UpdateProgress(e.ProgressPercentage, (float)patch_version_current/(float)patch_version_server * 100, PatchAction.Downloading, callbackDownloadId);
+                    UpdateProgress(e.ProgressPercentage, (float)patch_version_current / patch_version_server * 100, PatchAction.Downloading, callbackDownloadId);
                     UpdateLabels(_LocalizationService.GetValue("Downloading {0} {1}MB/{2}MB ({3}%) @ {4}", patch_full_path, e.BytesReceived / (1024 * 1024), e.TotalBytesToReceive / (1024 * 1024), e.ProgressPercentage, FormatDownloadSpeed(telemetry.BytesPerSecond)), "", PatchAction.Downloading, callbackDownloadId);
                 };
 
@@ -748,10 +748,9 @@ namespace EvdeVia.ViewModel
 
                     // Step 7: Download Patch File with Resumable Logic and Retries
                     int retryCount = 0;
-                    const int maxRetries = 3;
                     bool success = false;
 
-                    while (retryCount < maxRetries && !success)
+                    while (retryCount < MaxRetries && !success)
                     {
                         try
                         {
@@ -762,12 +761,12 @@ namespace EvdeVia.ViewModel
                         {
                             cancellationToken.ThrowIfCancellationRequested();
                             retryCount++;
-                            UpdateLabels($"Patch {patchNumber} failed (Attempt {retryCount}/{maxRetries}). Retrying...", "", PatchAction.Downloading);
+                            UpdateLabels($"Patch {patchNumber} failed (Attempt {retryCount}/{MaxRetries}). Retrying...", "", PatchAction.Downloading);
                             await Task.Delay(2000, cancellationToken); // Wait before retry
 
-                            if (retryCount >= maxRetries)
+                            if (retryCount >= MaxRetries)
                             {
-                                string errorMessage = _LocalizationService.GetValue("Download failed after {0} attempts. Stopping patching process. Error: {1}", maxRetries, ex.Message);
+                                string errorMessage = _LocalizationService.GetValue("Download failed after {0} attempts. Stopping patching process. Error: {1}", MaxRetries, ex.Message);
                                 await ShowErrorDialog("Error!", errorMessage, false).ConfigureAwait(true);
                                 UpdateLabels(errorMessage, "Error", PatchAction.Error);
                                 UpdateDownloadState(isDownloading: false, isPatchingComplete: null);

@@ -642,9 +642,9 @@ public partial class EasyLoginViewModel : IHostedService
         {
             await SaveEasyLoginStream();
         }
-        catch (Exception e2)
+        catch (Exception error)
         {
-            await ShowErrorDialog("Error", e2.Message);
+            await ShowErrorDialog("Error", error.Message);
         }
     }
 
@@ -668,7 +668,7 @@ public partial class EasyLoginViewModel : IHostedService
             control.DialogWidth = 500;
             control.IsHyperlinkShown = true;
             control.HyperlinkUrl = App.SupportUrl;
-            control.HyperlinkText = _LocalizationService.GetValue("If the problem persists, please contact Support");
+            control.HyperlinkText = _LocalizationService.GetValue(App.SupportLocalizationText);
             control.CanCloseByOuterArea = canCloseByOuterArea;
             var result = await control.ShowAndWaitAsync(true);
             control.Hide();

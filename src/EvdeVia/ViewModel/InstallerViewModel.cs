@@ -433,7 +433,7 @@ public partial class InstallerViewModel : ObservableObject
                                     File.Delete(target);
                                 }
                             }
-                            File.Delete(PathPolicy.Resolve(game.StateDirectory, "installed-manifest.json"));
+                            File.Delete(PathPolicy.Resolve(game.StateDirectory, InstalledBuildStore.ReceiptFileName));
                         }
 
                         foreach (string packFile in installation.PackFiles)

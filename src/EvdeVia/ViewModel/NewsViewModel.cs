@@ -108,7 +108,7 @@ namespace EvdeVia.ViewModel
             _localizationService.OnCultureChanged += OnCultureChanged;
 
             ContactSupportUrl = App.SupportUrl;
-            HyperlinkSupportText = _localizationService.GetValue("If the problem persists, please contact Support");
+            HyperlinkSupportText = _localizationService.GetValue(App.SupportLocalizationText);
 
             _ = LoadNewsAsync();
         }
@@ -117,7 +117,7 @@ namespace EvdeVia.ViewModel
         {
             await RunOnUiThreadAsync(() =>
             {
-                HyperlinkSupportText = _localizationService.GetValue("If the problem persists, please contact Support");
+                HyperlinkSupportText = _localizationService.GetValue(App.SupportLocalizationText);
             });
 
             await LoadNewsAsync();
@@ -328,7 +328,7 @@ namespace EvdeVia.ViewModel
                 dialog.Content = null;
                 dialog.IsHyperlinkShown = true;
                 dialog.HyperlinkUrl = App.SupportUrl;
-                dialog.HyperlinkText = _localizationService.GetValue("If the problem persists, please contact Support");
+                dialog.HyperlinkText = _localizationService.GetValue(App.SupportLocalizationText);
                 dialog.DialogHeight = 550;
                 dialog.DialogWidth = 500;
                 dialog.CanCloseByOuterArea = canCloseByOuterArea;

@@ -27,7 +27,7 @@ namespace EvdeVia.View.Controls
             if (sender is ListBox listBox)
             {
                 DependencyObject source = e.OriginalSource as DependencyObject;
-                ListBoxItem item = ItemsControl.ContainerFromElement(sender as ListBox, source) as ListBoxItem;
+                ListBoxItem item = ItemsControl.ContainerFromElement(listBox, source) as ListBoxItem;
 
                 if (item is null)
                 {
@@ -61,7 +61,7 @@ namespace EvdeVia.View.Controls
 
         private void ViewToggleButton_Click(object sender, RoutedEventArgs e)
         {
-            var settings = (App.GetService(typeof(SettingsViewModel)) as SettingsViewModel)?.AppSettings?.EasyLoginSettings;
+            var settings = App.GetService<SettingsViewModel>()?.AppSettings?.EasyLoginSettings;
             if (settings != null) settings.CompactView = !settings.CompactView;
         }
     }
