@@ -23,7 +23,7 @@ public class RangeDownloaderTests
 
         var reports = new List<RangeDownloader.Progress>();
         await RangeDownloader.DownloadAsync(http, [new Uri(site.BaseUri, "missing.zip"), url], destination, Length,
-            new ChunkUpdateTestsProgress<RangeDownloader.Progress>(reports.Add), maxConnections: 2);
+            new InlineProgress<RangeDownloader.Progress>(reports.Add), maxConnections: 2);
         Assert.Equal(data, File.ReadAllBytes(destination));
         Assert.False(RangeDownloader.HasPendingState(destination));
         Assert.True(reports[^1].UsingFallback);
@@ -46,7 +46,7 @@ public class RangeDownloaderTests
     }
 }
 
-internal sealed class ChunkUpdateTestsProgress<T>(Action<T> report) : IProgress<T>
+internal sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
 {
     public void Report(T value) => report(value);
 }

@@ -525,12 +525,12 @@ public partial class EasyLoginViewModel : IHostedService
 
     private bool Filter(object o)
     {
-        var c = o as EasyLoginModel;
+        var account = o as EasyLoginModel;
 
         var settings = ServerFilterSettings; // without settings: the defaults, account names only
         var serverFilter = ReadFilterGroup(settings?.ServerFilter);
-        if (serverFilter is not null && c is not null
-            && !string.Equals(c.EffectiveLoginGroup, serverFilter, StringComparison.OrdinalIgnoreCase))
+        if (serverFilter is not null && account is not null
+            && !string.Equals(account.EffectiveLoginGroup, serverFilter, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -540,9 +540,9 @@ public partial class EasyLoginViewModel : IHostedService
 
         var lowerCaseSearch = SearchString.ToLower();
 
-        if ((settings?.SearchAccounts != false && c?.AccountName != null && c.AccountName.ToLower().Contains(lowerCaseSearch)) ||
-            (settings?.SearchDescription == true && c?.Description != null && c.Description.ToLower().Contains(lowerCaseSearch)) ||
-            (settings?.SearchCharacters == true && c?.Characters != null && c.Characters.Contains(lowerCaseSearch)))
+        if ((settings?.SearchAccounts != false && account?.AccountName != null && account.AccountName.ToLower().Contains(lowerCaseSearch)) ||
+            (settings?.SearchDescription == true && account?.Description != null && account.Description.ToLower().Contains(lowerCaseSearch)) ||
+            (settings?.SearchCharacters == true && account?.Characters != null && account.Characters.Contains(lowerCaseSearch)))
             return true;
 
         return false;
