@@ -99,9 +99,11 @@ public sealed partial class ChunkUpdateService
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeout.CancelAfter(options.RequestTimeout);
         var requestTime = Stopwatch.StartNew(); // a pause does not count against the request's time-out
+        long reported = 0; // a retry first takes back what the failed attempt reported
         await failover.GetAsync(chunk.Hash, async (stream, cancellation) =>
         {
-            long received = 0;
+            onBytes(-reported);
+            long received = reported = 0;
             using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
                 await using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, FileOptions.Asynchronous))
@@ -123,11 +125,13 @@ public sealed partial class ChunkUpdateService
                         hash.AppendData(buffer, 0, read);
                         await output.WriteAsync(buffer.AsMemory(0, read), cancellation);
                         onBytes(read);
+                        reported += read;
                     }
                 }
                 if (received != chunk.Length || Convert.ToHexStringLower(hash.GetHashAndReset()) != chunk.Hash)
                 {
-                    onBytes(-Math.Min(received, chunk.Length));
+                    onBytes(-reported);
+                    reported = 0;
                     File.Delete(part);
                     throw new InvalidDataException($"Block {chunk.Hash} failed verification.");
                 }

@@ -148,6 +148,28 @@ public class ChunkUpdateTests
     }
 
     [Fact]
+    public async Task An_overlong_block_fails_over_and_its_progress_still_reaches_the_total()
+    {
+        await using var site = await TestSite.StartAsync();
+        var source = site.Dir("source");
+        TestSite.Write(source, "a.bin", TestSite.Random(1000, 7));
+        var hash = (await PublishAsync(site, source, "1")).Files[0].Chunks[0].Hash;
+        var longStore = Path.Combine(site.Served, "long");
+        await StorePublisher.PublishAsync(source, longStore, Game, "1");
+        var block = Path.Combine(longStore, "chunks", hash[..2], hash + ".bin");
+        File.AppendAllText(block, "!"); // the first source sends one byte too many
+        var defaults = Options(site, channel: new Uri(site.BaseUri, "long/channel.json"));
+        var options = new UpdateOptions
+        {
+            GameId = defaults.GameId, InstallDirectory = defaults.InstallDirectory, StateDirectory = defaults.StateDirectory,
+            ChannelUri = defaults.ChannelUri, FallbackChannelUris = [new Uri(site.BaseUri, "store/channel.json")],
+        };
+        UpdateProgress? downloaded = null;
+        await new ChunkUpdateService(new HttpClient()).UpdateAsync(options, new Inline(p => { if (p.Phase == "downloading") downloaded = p; }));
+        Assert.Equal((1000L, 1000L), (downloaded!.BytesCompleted, downloaded.BytesTotal));
+    }
+
+    [Fact]
     public async Task A_pause_longer_than_the_request_timeout_does_not_end_the_download()
     {
         await using var site = await TestSite.StartAsync();
