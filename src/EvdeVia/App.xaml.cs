@@ -262,12 +262,12 @@ namespace EvdeVia
             base.OnStartup(e);
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             if (AppHost != null)
             {
                 _applicationViewModel?.StopWorldAccessMonitoring();
-                await AppHost.StopAsync();
+                AppHost.StopAsync().GetAwaiter().GetResult();
                 AppHost.Dispose();
             }
 

@@ -177,6 +177,9 @@ internal static class WorldLauncherSelfUpdate
 					catch (UnauthorizedAccessException) { }
 					catch (InvalidDataException) { }
 				}
+				try { Directory.Delete(stage, recursive: true); }
+				catch (IOException) { }
+				catch (UnauthorizedAccessException) { }
 			}
 		}
 	}

@@ -30,7 +30,7 @@ public partial class LauncherUpdateWindow : Window
         if (progress.BytesPerSecond > 0)
         {
             var remaining = TimeSpan.FromSeconds(Math.Max(0, (total - progress.DownloadedBytes) / progress.BytesPerSecond));
-            DetailsText.Text += $"   ·   {FormatSize(progress.BytesPerSecond)}/s   ·   {remaining.Minutes:00}:{remaining.Seconds:00} remaining";
+            DetailsText.Text += $"   ·   {FormatSize(progress.BytesPerSecond)}/s   ·   {(int)remaining.TotalMinutes:00}:{remaining.Seconds:00} remaining";
         }
     }
 

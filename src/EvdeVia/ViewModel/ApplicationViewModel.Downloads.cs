@@ -90,7 +90,7 @@ namespace EvdeVia.ViewModel
         {
             try
             {
-                var proc = new Process();
+                using var proc = new Process();
                 proc.StartInfo.FileName = "Launcher/launcher_update.exe";
                 proc.StartInfo.ArgumentList.Add(patch_file);
                 proc.StartInfo.ArgumentList.Add(destination_folder);

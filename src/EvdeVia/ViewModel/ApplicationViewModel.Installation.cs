@@ -515,7 +515,7 @@ namespace EvdeVia.ViewModel
         {
             try
             {
-                Process proc = new();
+                using Process proc = new();
                 proc.StartInfo.FileName = "Launcher/launcher_update.exe";
                 proc.StartInfo.ArgumentList.Add(installationFile);
                 proc.StartInfo.ArgumentList.Add(destinationFolder);

@@ -206,7 +206,7 @@ namespace EvdeVia.ViewModel
                 _ = await ClientLoginServerResolver.RemoveMatchingClientAsync(
                     $"Brasatec_{loginGroup}.exe",
                     _activeClientLoginServer,
-                    ex => Debug.WriteLine(ex.Message)).ConfigureAwait(false);
+                    ex => Debug.WriteLine(ex.Message)).ConfigureAwait(true);
                 _activeClientLoginServer = null;
 
                 bool retry = attempt + 1 < MaximumSecurityStartAttempts;
@@ -455,6 +455,10 @@ namespace EvdeVia.ViewModel
                         {
                             UpdateLabels(_LocalizationService.GetValue("Connection is http://", false), "Determining...", PatchAction.Downloading);
                         }
+                        else
+                        {
+                            patch_version_server = -1;
+                        }
                     }
                 }
                 catch
@@ -671,7 +675,7 @@ namespace EvdeVia.ViewModel
                 int patchVersionCurrent = GetPatchVersion();
                 int patchVersionServer = -1; // Default
 
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
 
                 // Step 1: Initial Progress Setup
                 UpdateProgress(0, 0, PatchAction.Downloading);
@@ -691,7 +695,8 @@ namespace EvdeVia.ViewModel
                     {
                         protoType = "http://";
                         versionUrl = protoType + domain + "/" + (LanguageMngr.IsTestServer() ? "TestPatchVersion.txt" : "PatchVersion.txt");
-                        int.TryParse(await httpClient.GetStringAsync(versionUrl, cancellationToken), out patchVersionServer);
+                        if (!int.TryParse(await httpClient.GetStringAsync(versionUrl, cancellationToken), out patchVersionServer))
+                            patchVersionServer = -1;
                     }
                 }
                 catch
@@ -705,6 +710,7 @@ namespace EvdeVia.ViewModel
                 {
                     await ShowErrorDialog("Error!", _LocalizationService.GetValue("Could not connect to web server! {0}", domain), false).ConfigureAwait(true);
                     UpdateLabels(_LocalizationService.GetValue("Could not connect to web server! {0}", domain), "Failed", PatchAction.Error);
+                    UpdateDownloadState(isDownloading: false, isPatchingComplete: null);
                     return;
                 }
 

@@ -197,7 +197,7 @@ public partial class EasyLoginViewModel : IHostedService
         for (var i = 0; i < iconFiles.Count; i++)
         {
             using var bitmap = new Bitmap(iconFiles[i].FullName);
-            if (bitmap.Width != 64 && bitmap.Height != 64)
+            if (bitmap.Width != 64 || bitmap.Height != 64)
                 continue;
 
             EasyLoginIcons.Add(new EasyLoginIcon(i, iconFiles[i].Name));
